@@ -220,7 +220,7 @@ namespace TlacomatEngine
                     int src = seq[idx++];
                     if (src >= 0)
                     {
-                        DrawPage(e.Graphics, e.PageSettings.PrintableArea, pages, src, dpi, color);
+                        DrawPage(e.Graphics, e.PageSettings.PrintableArea.IsEmpty ? e.PageBounds : e.PageSettings.PrintableArea, pages, src, dpi, color);
                         printed++;
                     }
                     e.HasMorePages = idx < seq.Count;

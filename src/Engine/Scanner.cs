@@ -45,7 +45,7 @@ namespace TlacomatEngine
         private const double A4W = 8.27, A4H = 11.69;
 
         // WIA 호출을 STA 스레드에서 시간 제한과 함께 돌린다.
-        public static T RunSta<T>(Func<T> f, int timeoutMs, T timedOut)
+        public static T RunSta<T>(Func<T> f, int timeoutMs, T timedOut = default)
         {
             var result = timedOut;
             Exception error = null;
@@ -106,7 +106,7 @@ namespace TlacomatEngine
         //
         // 테스트 모드는 FromDir 의 이미지를 스캐너인 척 넘긴다.
         // =====================================================================
-        public static List<JpegPage> Scan(ScanOptions o, Action<int> page, Func<bool> stop)
+        public static List<JpegPage> Scan(ScanOptions o, Action<int> page, Func<bool> stop = null)
         {
             if (FromDir != "") return ScanDir(o, page);
 

@@ -149,6 +149,8 @@ namespace TlacomatEngine
         {
             string dir = DataDir;
             Directory.CreateDirectory(dir);
+            // Bez ACL Windowsu (Mono mimo Windowsu): len priečinky
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) { Directory.CreateDirectory(Path.Combine(dir, "logs")); Directory.CreateDirectory(Path.Combine(dir, "cache")); return; }
             var ds = new DirectorySecurity();
             ds.SetAccessRuleProtection(true, false);
             ds.AddAccessRule(new FileSystemAccessRule(

@@ -12,7 +12,7 @@ namespace TlacomatEngine
 {
     internal static class Program
     {
-        static int Port = 8807;
+        internal static int Port = 8807;
 
         static int Main(string[] argv)
         {

@@ -1,0 +1,101 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace TlacomatEngine.Tests
+{
+    public class SpoolerTests : IDisposable
+    {
+        readonly string dir = Path.Combine(Path.GetTempPath(), "spool-" + Guid.NewGuid().ToString("N"));
+
+        public SpoolerTests() { Directory.CreateDirectory(dir); }
+        public void Dispose() { Directory.Delete(dir, true); }
+
+        static string Run(string exe, string args)
+        {
+            var psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var p = Process.Start(psi))
+            {
+                string o = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+                p.WaitForExit();
+                Assert.True(p.ExitCode == 0, exe + " " + args + ": " + o);
+                return o;
+            }
+        }
+
+        string Pdf()
+        {
+            var pdf = Path.Combine(dir, "x.pdf");
+            using (var bmp = new Bitmap(413, 585))   // A4 pri 50 dpi, ľavá polovica čierna
+            using (var g = Graphics.FromImage(bmp))
+            {
+                g.Clear(Color.White);
+                g.FillRectangle(Brushes.Black, 0, 0, 206, 585);
+                var page = PdfWriter.Encode(bmp, false);
+                PdfWriter.Write(pdf, new[] { page, page }, 50);
+            }
+            return pdf;
+        }
+
+        [Fact]
+        public void PrintTestSpoolsPagesTimesCopiesWithTheirContent()
+        {
+            var ps = Path.Combine(dir, "out.ps");
+
+            var r = Cli.Run("print-test", Pdf(), "tlacotest", "--pages", "1-2", "--copies", "2", "--to-file", ps, "--data", dir);
+
+            Assert.True(r.Code == 0, r.Out);
+            Assert.Contains("Odoslané do fronty: 4 str.", r.Out);
+            Assert.EndsWith("Úloha opustila frontu Windows (vytlačené).", r.Out.Trim());
+            Run("gs", "-q -dNOPAUSE -dBATCH -sDEVICE=pnggray -r20 -sOutputFile=" + dir + "/p%d.png " + ps);
+            Assert.Equal(4, Directory.GetFiles(dir, "p*.png").Length);
+            using (var png = new Bitmap(Path.Combine(dir, "p4.png")))   // strana celá, nie orezaná ani prázdna
+            {
+                Assert.True(png.GetPixel(png.Width * 2 / 5, png.Height / 2).GetBrightness() < 0.3f);
+                Assert.True(png.GetPixel(png.Width * 3 / 5, png.Height / 2).GetBrightness() > 0.7f);
+            }
+        }
+
+        [Fact]
+        public void PrintTestRefusesPagesOutsideAndUnknownPrinter()
+        {
+            var pdf = Pdf();
+
+            var r = Cli.Run("print-test", pdf, "tlacotest", "--pages", "9", "--data", dir);
+            Assert.Equal(2, r.Code);
+            Assert.Contains("Neplatné strany (dokument má 2).", r.Out);
+
+            r = Cli.Run("print-test", pdf, "nieje-" + Guid.NewGuid().ToString("N"), "--data", dir);
+            Assert.Equal(1, r.Code);
+            Assert.Contains("Tlačiareň nie je nainštalovaná.", r.Out);
+        }
+
+        [Fact]
+        public void HeldQueueShowsPausedAndForeignJobIsFoundAndDeleted()
+        {
+            // Vlastná fronta: tlacotest môžu naraz držať aj iné triedy testov.
+            const string q = "tlacohold";
+            Run("lpadmin", "-p " + q + " -E -v file:///dev/null -m raw");
+            try
+            {
+                Run("cupsdisable", q);
+                var doc = "Cudzí " + Guid.NewGuid().ToString("N").Substring(0, 8);
+                File.WriteAllText(Path.Combine(dir, "f.txt"), "cudzie");
+                Run("lp", "-d " + q + " -t \"" + doc + "\" " + Path.Combine(dir, "f.txt"));
+
+                var st = Spooler.State(q);
+                Assert.Equal(("paused", 1), (st.State, st.Queue));
+                Assert.Contains(q + "  [paused: Tlač je pozastavená.]  farba nie, obojstranne nie, vo fronte 1", Cli.Run("printers", "--data", dir).Out);
+
+                var job = Spooler.Jobs(q).Single(j => j.Doc == doc);
+                Assert.Equal(Environment.UserName, job.Owner);
+                Assert.True(Spooler.Delete(job));
+                Assert.Empty(Spooler.Jobs(q));
+            }
+            finally { Run("lpadmin", "-x " + q); }
+        }
+    }
+}
