@@ -260,13 +260,17 @@ namespace TlacomatEngine
                 else
                 {
                     using (var attr = new ImageAttributes())
+                    using (var gray = new Bitmap(bmp.Width, bmp.Height))
                     {
                         attr.SetColorMatrix(new ColorMatrix(new[]
                         {
                             new[] { .299f, .299f, .299f, 0f, 0f }, new[] { .587f, .587f, .587f, 0f, 0f },
                             new[] { .114f, .114f, .114f, 0f, 0f }, new[] { 0f, 0, 0, 1f, 0f }, new[] { 0f, 0, 0, 0f, 1f },
                         }));
-                        g.DrawImage(bmp, dest, 0, 0, bmp.Width, bmp.Height, GraphicsUnit.Pixel, attr);
+                        // Mono: DrawImage so zdrojovým obdĺžnikom na tlačiarni nedbá na PageUnit, sivá sa robí bokom
+                        using (var gg = Graphics.FromImage(gray))
+                            gg.DrawImage(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height), 0, 0, bmp.Width, bmp.Height, GraphicsUnit.Pixel, attr);
+                        g.DrawImage(gray, dest);
                     }
                 }
             }

@@ -76,9 +76,8 @@ namespace TlacomatEngine.Tests
         [Fact]
         public void HeldQueueShowsPausedAndForeignJobIsFoundAndDeleted()
         {
-            // Vlastná fronta: tlacotest môžu naraz držať aj iné triedy testov.
-            const string q = "tlacohold";
-            Run("lpadmin", "-p " + q + " -E -v file:///dev/null -m raw");
+            // Mono si pamätá prvú tlačiareň ako predvolenú: dočasná fronta by ju po zmazaní pokazila.
+            const string q = "tlacotest";
             try
             {
                 Run("cupsdisable", q);
@@ -95,7 +94,7 @@ namespace TlacomatEngine.Tests
                 Assert.True(Spooler.Delete(job));
                 Assert.Empty(Spooler.Jobs(q));
             }
-            finally { Run("lpadmin", "-x " + q); }
+            finally { Run("cupsenable", q); }
         }
     }
 }
