@@ -71,7 +71,7 @@ namespace TlacomatEngine
                             dst.Write(buf, 0, n);
                         }
                         h.TransformFinalBlock(buf, 0, 0);
-                        got = BitConverter.ToString(h.Hash).Replace("-", "");
+                        got = Api.Hex(h.Hash);
                     }
                     if (!string.Equals(got, want, StringComparison.OrdinalIgnoreCase))
                         throw new InvalidDataException("Inštalátor " + name + " nesedí so svojím SHA-256, zahodený.");
