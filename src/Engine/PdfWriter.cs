@@ -251,7 +251,9 @@ namespace TlacomatEngine
 
             int rw = Math.Max(1, (int)Math.Round(dw / 100.0 * dpi));
             int rh = Math.Max(1, (int)Math.Round(dh / 100.0 * dpi));
-            using (var bmp = pages.Render(idx, rot ? rh : rw, rot ? rw : rh))
+            using (var page = pages.Render(idx, rot ? rh : rw, rot ? rw : rh))
+            // Mono: RotateFlip na 24-bitovej bitmape, na ktorú už kreslil Graphics, padá v libgdiplus; otáča sa 32-bitová kópia
+            using (var bmp = new Bitmap(page))
             {
                 if (rot) bmp.RotateFlip(RotateFlipType.Rotate90FlipNone);
                 g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;

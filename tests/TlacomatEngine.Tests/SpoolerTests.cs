@@ -29,13 +29,14 @@ namespace TlacomatEngine.Tests
         string Pdf()
         {
             var pdf = Path.Combine(dir, "x.pdf");
-            using (var bmp = new Bitmap(413, 585))   // A4 pri 50 dpi, ľavá polovica čierna
+            using (var bmp = new Bitmap(413, 585))   // A4 pri 50 dpi, ľavá polovica čierna; 2. strana na šírku
             using (var g = Graphics.FromImage(bmp))
             {
                 g.Clear(Color.White);
                 g.FillRectangle(Brushes.Black, 0, 0, 206, 585);
                 var page = PdfWriter.Encode(bmp, false);
-                PdfWriter.Write(pdf, new[] { page, page }, 50);
+                bmp.RotateFlip(RotateFlipType.Rotate90FlipNone);   // čierna hore
+                PdfWriter.Write(pdf, new[] { page, PdfWriter.Encode(bmp, false) }, 50);
             }
             return pdf;
         }
@@ -52,10 +53,16 @@ namespace TlacomatEngine.Tests
             Assert.EndsWith("Úloha opustila frontu Windows (vytlačené).", r.Out.Trim());
             Run("gs", "-q -dNOPAUSE -dBATCH -sDEVICE=pnggray -r20 -sOutputFile=" + dir + "/p%d.png " + ps);
             Assert.Equal(4, Directory.GetFiles(dir, "p*.png").Length);
-            using (var png = new Bitmap(Path.Combine(dir, "p4.png")))   // strana celá, nie orezaná ani prázdna
+            using (var png = new Bitmap(Path.Combine(dir, "p3.png")))   // strana celá, nie orezaná ani prázdna
             {
                 Assert.True(png.GetPixel(png.Width * 2 / 5, png.Height / 2).GetBrightness() < 0.3f);
                 Assert.True(png.GetPixel(png.Width * 3 / 5, png.Height / 2).GetBrightness() > 0.7f);
+            }
+            using (var png = new Bitmap(Path.Combine(dir, "p4.png")))   // strana na šírku otočená na výšku: čierna vpravo
+            {
+                Assert.True(png.Height > png.Width);
+                Assert.True(png.GetPixel(png.Width * 2 / 5, png.Height * 2 / 5).GetBrightness() > 0.7f);
+                Assert.True(png.GetPixel(png.Width * 3 / 5, png.Height * 2 / 5).GetBrightness() < 0.3f);
             }
         }
 
