@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 
 namespace TlacomatEngine.Tests
@@ -64,6 +68,60 @@ namespace TlacomatEngine.Tests
                 Assert.Equal(ServerKey(d), Key(saved));
             }
             finally { Directory.Delete(d, true); }
+        }
+
+        [Fact]
+        public void SetupWithServicesThenUninstallTwice()
+        {
+            string d = Path.Combine(Path.GetTempPath(), "tlac-sc-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            var sc = new Dictionary<string, string> { ["TLAC_SC_DIR"] = d };
+            try
+            {
+                var r = Cli.Run(sc, "setup", "--root", Path.Combine(Cli.Repo, "stubs", "server"), "--php", "php", "--data", d);
+                Assert.True(r.Code == 0, r.Out);
+                var services = File.ReadAllLines(Path.Combine(d, "services")).Select(l => l.Split('\t')).ToDictionary(f => f[0]);
+                Assert.Equal(new[] { "TlacomatEngine", "TlacomatServer" }, services.Keys.OrderBy(k => k));
+                Assert.Contains("\" server-service obj=", services["TlacomatServer"][2]);
+                Assert.DoesNotContain("server-service", services["TlacomatEngine"][2]);
+
+                Assert.Equal((0, "Služba TlacomatEngine je odstránená.\n"), Cli.Run(sc, "uninstall", "--data", d));
+                Assert.Equal("", File.ReadAllText(Path.Combine(d, "services")));
+                Assert.Equal(1, Cli.Run(sc, "uninstall", "--data", d).Code);
+            }
+            finally { Directory.Delete(d, true); }
+        }
+
+        [Fact]
+        public void LocalServerServesTheAppUntilStopped()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            Config.DataOverride = Path.Combine(Path.GetTempPath(), "tlac-serve-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            LocalServer.RootOverride = Path.Combine(Cli.Repo, "stubs", "server");
+            LocalServer.PhpOverride = "php";
+            var stop = new ManualResetEvent(false);
+            Log.Init(LocalServer.DataDir);   // ako Program.RunServer
+            var server = new Thread(new LocalServer(stop, port).Run);
+            server.Start();
+            try
+            {
+                for (int i = 0; ; i++)
+                {
+                    try { using (var w = new WebClient()) { Assert.Contains("Tlačomat", w.DownloadString(LocalServer.Url(port) + "/")); break; } }
+                    catch (WebException) when (i < 100) { Thread.Sleep(100); }
+                }
+            }
+            finally
+            {
+                stop.Set();
+                Assert.True(server.Join(10000));
+                Directory.Delete(Config.DataOverride, true);
+                Config.DataOverride = LocalServer.RootOverride = LocalServer.PhpOverride = null;
+            }
+            using (var w = new WebClient())   // s ním skončilo aj PHP
+                Assert.Throws<WebException>(() => w.DownloadString(LocalServer.Url(port) + "/"));
         }
 
         // Kľúč v engine.json (DPAPI) a kľúč lokálneho zariadenia na serveri
