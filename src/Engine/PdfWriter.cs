@@ -253,7 +253,7 @@ namespace TlacomatEngine
             int rh = Math.Max(1, (int)Math.Round(dh / 100.0 * dpi));
             using (var page = pages.Render(idx, rot ? rh : rw, rot ? rw : rh))
             // Mono: RotateFlip na 24-bitovej bitmape, na ktorú už kreslil Graphics, padá v libgdiplus; otáča sa 32-bitová kópia
-            using (var bmp = new Bitmap(page))
+            using (var bmp = rot ? new Bitmap(page) : page)
             {
                 if (rot) bmp.RotateFlip(RotateFlipType.Rotate90FlipNone);
                 g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
