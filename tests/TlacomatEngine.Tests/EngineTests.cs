@@ -190,7 +190,7 @@ namespace TlacomatEngine.Tests
             Directory.CreateDirectory(Path.Combine(rel, "v3.1.0"));
             File.WriteAllText(Path.Combine(rel, "v3.1.0", "TlacomatEngine-3.1.0.msi"), "msi");
             Kiosk.Sh("cd " + rel + "/v3.1.0 && sha256sum TlacomatEngine-3.1.0.msi > TlacomatEngine-3.1.0.msi.sha256");
-            int port = new Random().Next(20000, 30000);
+            int port = ServerFixture.FreePort();
             using (var http = Process.Start(new ProcessStartInfo("php", "-S 127.0.0.1:" + port + " -t " + rel) { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true }))
             {
                 Environment.SetEnvironmentVariable("TLAC_UPDATE_URL", "http://127.0.0.1:" + port);

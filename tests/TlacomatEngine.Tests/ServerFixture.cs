@@ -20,10 +20,7 @@ namespace TlacomatEngine.Tests
 
         public ServerFixture()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
+            port = FreePort();
             Url = "http://127.0.0.1:" + port;
             Start();
         }
@@ -37,9 +34,24 @@ namespace TlacomatEngine.Tests
             php.ErrorDataReceived += (s, e) => { };
             php.BeginOutputReadLine();
             php.BeginErrorReadLine();
+            WaitFor(Url + "/");
+        }
+
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int free = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return free;
+        }
+
+        /// Odpoveď z url, keď server naskočí (najviac ~10 s).
+        public static string WaitFor(string url)
+        {
             for (int i = 0; ; i++)
             {
-                try { using (var w = new WebClient()) w.DownloadString(Url + "/"); return; }
+                try { using (var w = new WebClient()) return w.DownloadString(url); }
                 catch (WebException) when (i < 100) { Thread.Sleep(100); }
             }
         }

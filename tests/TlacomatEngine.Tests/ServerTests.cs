@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -94,10 +93,7 @@ namespace TlacomatEngine.Tests
         [Fact]
         public void LocalServerServesTheAppUntilStopped()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
+            int port = ServerFixture.FreePort();
             Config.DataOverride = Path.Combine(Path.GetTempPath(), "tlac-serve-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             LocalServer.RootOverride = Path.Combine(Cli.Repo, "stubs", "server");
             LocalServer.PhpOverride = "php";
@@ -105,14 +101,7 @@ namespace TlacomatEngine.Tests
             Log.Init(LocalServer.DataDir);   // ako Program.RunServer
             var server = new Thread(new LocalServer(stop, port).Run);
             server.Start();
-            try
-            {
-                for (int i = 0; ; i++)
-                {
-                    try { using (var w = new WebClient()) { Assert.Contains("Tlačomat", w.DownloadString(LocalServer.Url(port) + "/")); break; } }
-                    catch (WebException) when (i < 100) { Thread.Sleep(100); }
-                }
-            }
+            try { Assert.Contains("Tlačomat", ServerFixture.WaitFor(LocalServer.Url(port) + "/")); }
             finally
             {
                 stop.Set();

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Threading;
 using Xunit;
@@ -20,10 +19,7 @@ namespace TlacomatEngine.Tests
 
         public UpdaterTests()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            url = "http://127.0.0.1:" + ((IPEndPoint)l.LocalEndpoint).Port + "/rel/";
-            l.Stop();
+            url = "http://127.0.0.1:" + ServerFixture.FreePort() + "/rel/";
             Directory.CreateDirectory(dir);
             http.Prefixes.Add(url);
             http.Start();
