@@ -53,7 +53,7 @@ namespace TlacomatEngine
     }
 
     /// <summary>
-    /// Tlačiarne a ich fronty. Zoznam a schopnosti cez System.Drawing.Printing, stav, úlohy a mazanie
+    /// Tlačiarne a ich fronty. Schopnosti cez System.Drawing.Printing, zoznam, stav, úlohy a mazanie
     /// cez Winspool (winspool.drv na Windowse, náhrada nad CUPS inde).
     /// </summary>
     internal static class Spooler
@@ -74,7 +74,7 @@ namespace TlacomatEngine
 
         public static List<string> Printers()
         {
-            return PrinterSettings.InstalledPrinters.Cast<string>().ToList();
+            return Winspool.Printers();
         }
 
         public static bool Exists(string name)

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Drawing.Printing;
+using System.Linq;
 using System.Runtime.InteropServices;
 
 namespace TlacomatEngine
@@ -37,6 +39,12 @@ namespace TlacomatEngine
         static extern bool SetJob(IntPtr printer, int jobId, int level, IntPtr job, int command);
         [DllImport("winspool.drv", SetLastError = true)]
         static extern bool ClosePrinter(IntPtr printer);
+
+        /// Nainštalované tlačiarne (System.Drawing ich číta cez EnumPrinters).
+        public static List<string> Printers()
+        {
+            return PrinterSettings.InstalledPrinters.Cast<string>().ToList();
+        }
 
         delegate bool Fill(IntPtr buffer, int size, out int needed);
 

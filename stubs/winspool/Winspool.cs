@@ -4,6 +4,8 @@
 // printer-state-reasons s offline → PRINTER_STATUS_OFFLINE, s media-empty → PRINTER_STATUS_PAPER_OUT.
 using System;
 using System.Collections.Generic;
+using System.Drawing.Printing;
+using System.Linq;
 using System.Runtime.InteropServices;
 
 namespace TlacomatEngine
@@ -24,6 +26,32 @@ namespace TlacomatEngine
         [DllImport(Cups)] static extern IntPtr cupsGetNamedDest(IntPtr http, string name, string instance);
         [DllImport(Cups)] static extern IntPtr cupsGetOption(string name, int count, IntPtr options);
         [DllImport(Cups)] static extern void cupsFreeDests(int count, IntPtr dests);
+        [DllImport(Cups)] static extern int cupsGetDests(out IntPtr dests);
+
+        static readonly object Gate = new object();
+        static List<string> known;
+
+        /// Fronty CUPS. PrinterSettings.InstalledPrinters pod Mono pri každom volaní nanovo plní zdieľanú tabuľku
+        /// tlačiarní bez zámku a tlač na inom vlákne potom zlyhá („No printers are installed.“); preto sa volá,
+        /// len keď CUPS hlási iné fronty ako naposledy (inak by Mono novú frontu nepoznalo).
+        public static List<string> Printers()
+        {
+            var list = new List<string>();
+            int n = cupsGetDests(out IntPtr arr);
+            for (int i = 0; i < n; i++)
+            {
+                var d = Marshal.PtrToStructure<CupsDest>(arr + i * Marshal.SizeOf<CupsDest>());
+                if (d.Instance == IntPtr.Zero) list.Add(Marshal.PtrToStringAnsi(d.Name));
+            }
+            if (n > 0) cupsFreeDests(n, arr);
+            lock (Gate)
+                if (known == null || !list.SequenceEqual(known))
+                {
+                    known = list;
+                    GC.KeepAlive(PrinterSettings.InstalledPrinters);
+                }
+            return list;
+        }
 
         /// Stav tlačiarne ako PRINTER_INFO_2.Status a počet úloh vo fronte; false, ak CUPS tlačiareň nepozná.
         public static bool Printer(string name, out int status, out int jobs)

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace TlacomatEngine.Tests
@@ -78,6 +79,24 @@ namespace TlacomatEngine.Tests
             r = Cli.Run("print-test", pdf, "nieje-" + Guid.NewGuid().ToString("N"), "--data", dir);
             Assert.Equal(1, r.Code);
             Assert.Contains("Tlačiareň nie je nainštalovaná.", r.Out);
+        }
+
+        [Fact]
+        public void PrinterStateAskedDuringPrintBreaksNeither()
+        {
+            // Engine sa na stav tlačiarne pýta v slučke, kým vlákno tlače tlačí.
+            Exception error = null;
+            bool done = false;
+            var poll = new Thread(() => { try { while (!done) Spooler.State("tlacotest"); } catch (Exception e) { error = e; } });
+            poll.Start();
+            try
+            {
+                using (var pages = Docs.Open(Pdf(), "pdf"))
+                    for (int i = 0; i < 20 && error == null; i++)
+                        Assert.Equal(1, Printing.Print(pages, new PrintSpec { Printer = "tlacotest", Doc = "z" + i, Pages = { 1 }, Dpi = 100, ToFile = Path.Combine(dir, "z.ps") }, null));
+            }
+            finally { done = true; poll.Join(); }
+            Assert.Null(error);
         }
 
         [Fact]
