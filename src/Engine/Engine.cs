@@ -604,6 +604,7 @@ namespace TlacomatEngine
             var opts = t.Scan;
             var fresh = Scanner.Scan(opts, n => Progress(t.Job, "scanning", "Naskenovaná strana " + n),
                 () => Stopping || cancelled.ContainsKey(t.Job));
+            if (cancelled.ContainsKey(t.Job)) throw new ScanException("cancelled", "Zrušené.");
             if (fresh.Count == 0) throw new ScanException("scanner_empty", "Skener nič nenaskenoval.");
             all.AddRange(fresh);
             Log.Info("job " + t.Job + ": naskenované " + fresh.Count + " str." +

@@ -162,6 +162,17 @@ namespace TlacomatEngine.Tests
             string more = Job("scan", "append=" + first);
             string pdf = J.Str(J.Obj(k.Ended(more), "result"), "path");
             using (var pages = Docs.Open(pdf, "pdf")) Assert.Equal(3, pages.Count);
+
+            // Zrušený počas skenu (10 strán z podávača) sa neodošle ako hotový.
+            for (int i = 3; i <= 10; i++) File.Copy(Path.Combine(k.Pics, "1.png"), Path.Combine(k.Pics, i + ".png"));
+            try
+            {
+                string gone = Job("scan", "feeder=1");
+                k.Wait(() => k.Show(gone), d => J.Arr(d, "progress").Any());
+                k.Server.Admin("cancel", gone);
+                Assert.Equal("cancelled", J.Str(J.Obj(k.Ended(gone), "fail"), "reason"));
+            }
+            finally { for (int i = 3; i <= 10; i++) File.Delete(Path.Combine(k.Pics, i + ".png")); }
         }
 
         [Fact]
