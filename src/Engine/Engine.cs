@@ -605,6 +605,7 @@ namespace TlacomatEngine
             var fresh = Scanner.Scan(opts, n => Progress(t.Job, "scanning", "Naskenovaná strana " + n),
                 () => Stopping || cancelled.ContainsKey(t.Job));
             if (cancelled.ContainsKey(t.Job)) throw new ScanException("cancelled", "Zrušené.");
+            if (Stopping && opts.Feeder) throw new ScanException("scanner_error", "Engine sa zastavuje."); // podávač zastavený uprostred
             if (fresh.Count == 0) throw new ScanException("scanner_empty", "Skener nič nenaskenoval.");
             all.AddRange(fresh);
             Log.Info("job " + t.Job + ": naskenované " + fresh.Count + " str." +
