@@ -103,6 +103,7 @@ namespace TlacomatEngine
                     BitmapEncoderId = Windows.Graphics.Imaging.BitmapEncoder.BmpEncoderId,
                 };
                 p.RenderToStreamAsync(ms, opts).AsTask().GetAwaiter().GetResult();
+                ms.Seek(0); // po zápise je prúd na konci
                 using (var s = ms.AsStream())
                 using (var img = Image.FromStream(s))
                 {

@@ -49,6 +49,7 @@ namespace Windows.Storage.Streams
     sealed class InMemoryRandomAccessStream : IDisposable
     {
         internal readonly MemoryStream Data = new MemoryStream();
+        public void Seek(ulong position) { Data.Position = (long)position; }
         public void Dispose() { Data.Dispose(); }
     }
 }
@@ -74,7 +75,7 @@ namespace System.IO
 {
     static class WindowsRuntimeStreamExtensions
     {
-        /// Čitateľná kópia toho, čo sa do pamäťového prúdu zapísalo, od začiatku.
-        public static Stream AsStream(this InMemoryRandomAccessStream s) { return new MemoryStream(s.Data.ToArray(), false); }
+        /// Čitateľná kópia toho, čo sa do pamäťového prúdu zapísalo, od jeho aktuálnej pozície (ako vo WinRT).
+        public static Stream AsStream(this InMemoryRandomAccessStream s) { return new MemoryStream(s.Data.ToArray(), (int)s.Data.Position, (int)(s.Data.Length - s.Data.Position), false); }
     }
 }
