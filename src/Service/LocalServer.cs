@@ -71,7 +71,7 @@ namespace TlacomatEngine
             return psi;
         }
 
-        /// Spustí PHP s parametrami (skript z app\cli) a počká; output = čo vypísalo.
+        /// Spustí PHP s parametrami (skript z app\cli) a počká; output = čo vypísalo (chybový výstup len pri neúspechu).
         public static int RunCli(string arguments, out string output)
         {
             Process started;
@@ -80,8 +80,9 @@ namespace TlacomatEngine
             using (Process p = started)
             {
                 var err = p.StandardError.ReadToEndAsync();
-                output = p.StandardOutput.ReadToEnd() + err.Result;
+                output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
+                if (p.ExitCode != 0) output += err.Result;
                 return p.ExitCode;
             }
         }

@@ -55,7 +55,10 @@ namespace TlacomatEngine.Tests
         public void SetupStoresTheLocalKeyAndKeepsIt()
         {
             string d = Path.Combine(Path.GetTempPath(), "tlac-setup-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-            var args = new[] { "setup", "--no-services", "--root", Path.Combine(Cli.Repo, "stubs", "server"), "--php", "php", "--data", d };
+            var args = new[] { "setup", "--no-services", "--root", Path.Combine(Cli.Repo, "stubs", "server"), "--php", d + ".php", "--data", d };
+            // PHP s hlásením na chybovom výstupe: kľúč sa aj tak uloží
+            File.WriteAllText(d + ".php", "#!/bin/sh\necho 'PHP Deprecated: x' >&2\nexec php \"$@\"\n");
+            Kiosk.Sh("chmod +x " + d + ".php");
             try
             {
                 Assert.Equal((0, "Pripravené: http://127.0.0.1:8807\n"), Cli.Run(args));
@@ -66,7 +69,7 @@ namespace TlacomatEngine.Tests
                 Assert.Equal(saved, File.ReadAllText(Path.Combine(d, "engine.json")));
                 Assert.Equal(ServerKey(d), Key(saved));
             }
-            finally { Directory.Delete(d, true); }
+            finally { Directory.Delete(d, true); File.Delete(d + ".php"); }
         }
 
         [Fact]
