@@ -198,7 +198,7 @@ namespace TlacomatEngine
         static void InstallServer()
         {
             string binPath = Process.GetCurrentProcess().MainModule.FileName;
-            string bin = "binPath= \"\\\"" + binPath + "\\\" server-service\"";
+            string bin = "binPath= \"\\\"" + binPath + "\\\" server-service --port " + Port + "\"";
             if (Sc("create TlacomatServer " + bin + " obj= \"NT AUTHORITY\\LocalService\" start= auto DisplayName= \"Tlacomat Server\"") != 0)
             {
                 Sc("stop TlacomatServer");

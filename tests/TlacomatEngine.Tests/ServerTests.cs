@@ -79,11 +79,11 @@ namespace TlacomatEngine.Tests
             var sc = new Dictionary<string, string> { ["TLAC_SC_DIR"] = d };
             try
             {
-                var r = Cli.Run(sc, "setup", "--root", Path.Combine(Cli.Repo, "stubs", "server"), "--php", "php", "--data", d);
+                var r = Cli.Run(sc, "setup", "--root", Path.Combine(Cli.Repo, "stubs", "server"), "--php", "php", "--data", d, "--port", "8808");
                 Assert.True(r.Code == 0, r.Out);
                 var services = File.ReadAllLines(Path.Combine(d, "services")).Select(l => l.Split('\t')).ToDictionary(f => f[0]);
                 Assert.Equal(new[] { "TlacomatEngine", "TlacomatServer" }, services.Keys.OrderBy(k => k));
-                Assert.Contains("\" server-service obj=", services["TlacomatServer"][2]);
+                Assert.Contains("\" server-service --port 8808 obj=", services["TlacomatServer"][2]);
                 Assert.DoesNotContain("server-service", services["TlacomatEngine"][2]);
 
                 Assert.Equal((0, "Služba TlacomatEngine je odstránená.\n"), Cli.Run(sc, "uninstall", "--data", d));
