@@ -2,6 +2,8 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Text;
 using System.Threading;
 
@@ -49,6 +51,12 @@ namespace TlacomatEngine
         {
             Config.EnsureDataDir();
             Directory.CreateDirectory(DataDir);
+            // Služba TlacomatServer beží ako LocalService: priečinok dát, ktorý Config zamkol pre správcov, jej treba sprístupniť
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
+            var ds = Directory.GetAccessControl(DataDir);
+            ds.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.LocalServiceSid, null), FileSystemRights.Modify,
+                InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
+            Directory.SetAccessControl(DataDir, ds);
         }
 
         public static string Url(int port)
