@@ -44,7 +44,7 @@ namespace TlacomatEngine
 
         private const double A4W = 8.27, A4H = 11.69;
 
-        // WIA 호출을 STA 스레드에서 시간 제한과 함께 돌린다.
+        // Volanie WIA na vlákne STA s časovým limitom.
         public static T RunSta<T>(Func<T> f, int timeoutMs, T timedOut = default)
         {
             var result = timedOut;
@@ -56,7 +56,7 @@ namespace TlacomatEngine
             return t.Join(timeoutMs) ? (error != null ? throw error : result) : timedOut;
         }
 
-        // 테스트 모드: FromDir 의 이미지를 스캐너인 척 넘긴다.
+        // Testovací režim: obrázky z FromDir sa odovzdajú, akoby ich naskenoval skener.
         public static string FromDir = "";
 
         public static List<ScannerInfo> List()
@@ -102,9 +102,9 @@ namespace TlacomatEngine
         public static ScannerInfo Find() => List().FirstOrDefault();
 
         // =====================================================================
-        // 한 장씩: WIA 에 실제 걸린 설정을 다시 읽어 그 DPI 를 쓴다.
+        // Po jednej strane: nastavenie, ktoré WIA naozaj prijalo, sa prečíta späť a použije sa jeho DPI.
         //
-        // 테스트 모드는 FromDir 의 이미지를 스캐너인 척 넘긴다.
+        // Testovací režim odovzdá obrázky z FromDir, akoby ich naskenoval skener.
         // =====================================================================
         public static List<JpegPage> Scan(ScanOptions o, Action<int> page, Func<bool> stop = null)
         {
@@ -134,12 +134,12 @@ namespace TlacomatEngine
                 if (o.Feeder && !selected.Feeder)
                     throw new ScanException("scanner_error", "Skener nemá podávač.");
 
-                // 항목 루트 — 장치 설정은 여기에 건다.
+                // Koreň položky — sem idú nastavenia zariadenia.
                 dynamic root = item;
 
                 dynamic data = item;
 
-                // --- 장치 ---
+                // --- zariadenie ---
                 Set(root.Properties, HandlingSelect, o.Feeder ? SelectFeeder : SelectFlatbed);
                 if (o.Feeder)
                     Set(root.Properties, Pages, 1);
@@ -158,7 +158,7 @@ namespace TlacomatEngine
                 SetMax(src.Properties, XExtent, (int)Math.Round(A4W * xDpi));
                 SetMax(src.Properties, YExtent, (int)Math.Round(A4H * yDpi));
 
-                // 먼저 JPEG 를 청하고, 첫 장에서 장치가 거부하면 BMP 로 다시 시도한다.
+                // Najprv sa pýta JPEG; ak ho zariadenie pri prvej strane odmietne, skúsi sa BMP.
                 var format = FormatJpeg;
 
                 while (pages.Count < o.MaxPages)
@@ -185,11 +185,11 @@ namespace TlacomatEngine
 
                     var raw = (byte[])data.FileData.BinaryData;
 
-                    // 원본이 무엇이든 여기서 JPEG 로 바꾼다.
+                    // Nech je zdroj čokoľvek, tu sa zmení na JPEG.
                     var thumb = PdfWriter.ToJpeg(raw, !o.Color, 85);
 
                     double res = Dbl(() => data.HorizontalResolution);
-                    thumb.Dpi = res >= 50 ? (int)Math.Round(res) : xDpi;   // 일부 장치는 해상도 0 을 돌려준다
+                    thumb.Dpi = res >= 50 ? (int)Math.Round(res) : xDpi;   // niektoré zariadenia vracajú rozlíšenie 0
 
                     Release(data);
                     bytes += thumb.Data.Length;
@@ -199,7 +199,7 @@ namespace TlacomatEngine
                     pages.Add(thumb);
                     page?.Invoke(pages.Count);
 
-                    // 스캐너가 끝이라고 판단할 때까지(시트가 빠져나갔을 때) 계속한다 — 가변 길이 문서
+                    // Pokračuje, kým skener neusúdi, že je koniec (hárky z podávača došli) — dokument s premenlivým počtom strán
                     if (!o.Feeder || stop?.Invoke() == true) break;
                 }
 
@@ -213,7 +213,7 @@ namespace TlacomatEngine
             }
         }
 
-        // ================================================= 테스트
+        // ================================================= test
         private static List<JpegPage> ScanDir(ScanOptions o, Action<int> page)
         {
             var files = Directory.Exists(FromDir)
@@ -227,7 +227,7 @@ namespace TlacomatEngine
             long bytes = 0;
             foreach (var f in files.Take(o.Feeder ? o.MaxPages : 1))
             {
-                Thread.Sleep(400);   // 실제처럼 움직이는 동안
+                Thread.Sleep(400);   // ako keby skener bežal
                 var raw = File.ReadAllBytes(f);
                 JpegPage thumb;
                 using (var img = System.Drawing.Image.FromStream(new MemoryStream(raw)))
@@ -243,7 +243,7 @@ namespace TlacomatEngine
             return pages;
         }
 
-        // ================================================= 오류 매핑
+        // ================================================= chyby WIA
         private static ScanException Translate(COMException e)
         {
             var reason = Reason((uint)e.HResult);
@@ -283,7 +283,7 @@ namespace TlacomatEngine
             catch (COMException e) { throw Translate(e); }
         }
 
-        // ================================================= WIA 도우미
+        // ================================================= pomôcky WIA
         private static object Prop(dynamic props, int id)
         {
             foreach (dynamic p in props)
@@ -306,7 +306,7 @@ namespace TlacomatEngine
             {
                 if (!(bool)item.IsReadOnly) item.Value = value;
             }
-            catch (COMException) { }            // 이 장치는 이 값을 지원하지 않는다
+            catch (COMException) { }            // zariadenie túto hodnotu nepodporuje
             catch (ArgumentException) { }
         }
 
