@@ -81,8 +81,7 @@ namespace TlacomatEngine
                     try
                     {
                         dynamic probe = info.Connect();
-                        var caps = 0;
-                        caps = Int(Prop(probe.Properties, HandlingCaps), 0);
+                        var caps = Int(Prop(probe.Properties, HandlingCaps), 0);
                         if (caps != 0) { s.Feeder = (caps & CapFeeder) != 0; s.Flatbed = (caps & CapFlatbed) != 0; }
                         Release(probe);
                     }
@@ -134,18 +133,13 @@ namespace TlacomatEngine
                 if (o.Feeder && !selected.Feeder)
                     throw new ScanException("scanner_error", "Skener nemá podávač.");
 
-                // Koreň položky — sem idú nastavenia zariadenia.
-                dynamic root = item;
-
-                dynamic data = item;
-
-                // --- zariadenie ---
-                Set(root.Properties, HandlingSelect, o.Feeder ? SelectFeeder : SelectFlatbed);
+                // --- zariadenie: nastavenia idú na koreň položky ---
+                Set(item.Properties, HandlingSelect, o.Feeder ? SelectFeeder : SelectFlatbed);
                 if (o.Feeder)
-                    Set(root.Properties, Pages, 1);
+                    Set(item.Properties, Pages, 1);
 
                 dynamic src = null;
-                foreach (dynamic it in root.Items) { src = it; break; }
+                foreach (dynamic it in item.Items) { src = it; break; }
                 if (src == null) throw new ScanException("scanner_error", "Skener neponúka nič na skenovanie.");
 
                 Set(src.Properties, Intent, o.Color ? IntentColor : IntentGray);
@@ -163,6 +157,7 @@ namespace TlacomatEngine
 
                 while (pages.Count < o.MaxPages)
                 {
+                    dynamic data;
                     try
                     {
                         data = src.Transfer(format);
@@ -186,17 +181,17 @@ namespace TlacomatEngine
                     var raw = (byte[])data.FileData.BinaryData;
 
                     // Nech je zdroj čokoľvek, tu sa zmení na JPEG.
-                    var thumb = PdfWriter.ToJpeg(raw, !o.Color, 85);
+                    var jpg = PdfWriter.ToJpeg(raw, !o.Color, 85);
 
                     double res = Dbl(() => data.HorizontalResolution);
-                    thumb.Dpi = res >= 50 ? (int)Math.Round(res) : xDpi;   // niektoré zariadenia vracajú rozlíšenie 0
+                    jpg.Dpi = res >= 50 ? (int)Math.Round(res) : xDpi;   // niektoré zariadenia vracajú rozlíšenie 0
 
                     Release(data);
-                    bytes += thumb.Data.Length;
+                    bytes += jpg.Data.Length;
                     if (bytes > o.MaxBytes)
                         throw new ScanException("scan_too_large", "Sken je príliš veľký.");
 
-                    pages.Add(thumb);
+                    pages.Add(jpg);
                     page?.Invoke(pages.Count);
 
                     // Pokračuje, kým skener neusúdi, že je koniec (hárky z podávača došli) — dokument s premenlivým počtom strán
@@ -229,15 +224,15 @@ namespace TlacomatEngine
             {
                 Thread.Sleep(400);   // ako keby skener bežal
                 var raw = File.ReadAllBytes(f);
-                JpegPage thumb;
+                JpegPage jpg;
                 using (var img = System.Drawing.Image.FromStream(new MemoryStream(raw)))
                 {
-                    thumb = o.Color ? PdfWriter.ToJpeg(raw, false, 85) : PdfWriter.Encode(img, true, 85);
-                    thumb.Dpi = Math.Max(30, (int)Math.Round(img.Width / A4W));
+                    jpg = o.Color ? PdfWriter.ToJpeg(raw, false, 85) : PdfWriter.Encode(img, true, 85);
+                    jpg.Dpi = Math.Max(30, (int)Math.Round(img.Width / A4W));
                 }
-                bytes += thumb.Data.Length;
+                bytes += jpg.Data.Length;
                 if (bytes > o.MaxBytes) throw new ScanException("scan_too_large", "Sken je príliš veľký.");
-                pages.Add(thumb);
+                pages.Add(jpg);
                 page?.Invoke(pages.Count);
             }
             return pages;
