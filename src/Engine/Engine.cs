@@ -48,7 +48,7 @@ namespace TlacomatEngine
 
         public void Run()
         {
-            Log.Info("Tlacomat Engine 3.0.0 štartuje (dáta " + Config.DataDir + ")");
+            Log.Info("Tlacomat Engine " + Config.Version + " štartuje (dáta " + Config.DataDir + ")");
             try { Config.EnsureDataDir(); }
             catch (Exception e) { Log.Warn("priečinok s dátami sa nedá zabezpečiť: " + e.Message); }
             Directory.CreateDirectory(Config.CacheDir);
@@ -170,7 +170,7 @@ namespace TlacomatEngine
             return new Dictionary<string, object>
             {
                 ["scanner"] = sc == null ? null : sc.ToJson(),
-                ["version"] = "3.0.0",
+                ["version"] = Config.Version,
                 ["printer"] = Spooler.State(printer).ToJson(),
                 ["printers"] = printersCache,
                 ["converters"] = convertersCache,
@@ -222,9 +222,9 @@ namespace TlacomatEngine
             thumbs = Math.Max(0, Math.Min(60, J.Int(c, "thumbs", 24)));
 
             string latest = J.Str(resp, "latest_version");
-            if (latest != "" && latest != "3.0.0" && latest != versionNoted)
+            if (latest != "" && latest != Config.Version && latest != versionNoted)
             {
-                Log.Warn("na serveri je nová verzia enginu " + latest + " (tu 3.0.0)");
+                Log.Warn("na serveri je nová verzia enginu " + latest + " (tu " + Config.Version + ")");
                 versionNoted = latest;
             }
             // Server ponúka aj aktualizáciu samotného enginu; na vlastnom vlákne, služba beží ďalej.
@@ -282,7 +282,7 @@ namespace TlacomatEngine
                     Color = J.Bool(o, "color"),
                     Dpi = J.Int(o, "dpi", 300),
                     MaxPages = J.Int(o, "max_pages", 100),
-                    MaxBytes = Math.Min(62914560, J.Long(o, "max_bytes", 0))
+                    MaxBytes = Math.Min(Api.MaxFile, J.Long(o, "max_bytes", 0))
                 };
                 task.Append = J.Bool(o, "append");
                 task.Ext = "pdf";
@@ -292,7 +292,7 @@ namespace TlacomatEngine
                 // Existujúca časť, na ktorú sa ide napojiť, je súbor na serveri.
                 task.Size = J.Long(f, "size");
                 task.Sha = J.Str(f, "sha256").ToLowerInvariant();
-                if (J.Str(f, "ext") != "pdf" || task.Size <= 0 || task.Size > 62914560 ||
+                if (J.Str(f, "ext") != "pdf" || task.Size <= 0 || task.Size > Api.MaxFile ||
                     !Regex.IsMatch(task.Sha, "^[0-9a-f]{64}$")) return null;
                 problem = ""; return task;
             }
@@ -300,7 +300,7 @@ namespace TlacomatEngine
             task.Size = J.Long(f, "size");
             task.Sha = J.Str(f, "sha256").ToLowerInvariant();
             if (!Docs.Known(task.Ext)) { problem = "ext"; return null; }
-            if (task.Size <= 0 || task.Size > 62914560 || !Regex.IsMatch(task.Sha, "^[0-9a-f]{64}$")) return null;
+            if (task.Size <= 0 || task.Size > Api.MaxFile || !Regex.IsMatch(task.Sha, "^[0-9a-f]{64}$")) return null;
             if (task.Type == "print")
             {
                 // Názov dokumentu aj rozsah stránok sa overujú tu.

@@ -73,7 +73,7 @@ namespace TlacomatEngine
                     case "sign": return Sign(args);
                     case "update-download": return UpdateDownload(args);
                     case "version":
-                        Console.WriteLine("Tlacomat Engine 3.0.0");
+                        Console.WriteLine("Tlacomat Engine " + Config.Version);
                         return 0;
                     default:
                         Usage();
@@ -112,7 +112,7 @@ namespace TlacomatEngine
             }
             if (!Updater.IsNewer(args[1]))
             {
-                Console.Error.WriteLine("Verzia " + args[1] + " nie je novšia ako 3.0.0.");
+                Console.Error.WriteLine("Verzia " + args[1] + " nie je novšia ako " + Config.Version + ".");
                 return 1;
             }
             Console.WriteLine("Overený inštalátor: " + Updater.Fetch(args[1]));
@@ -121,7 +121,7 @@ namespace TlacomatEngine
 
         static void Usage()
         {
-            Console.WriteLine("Tlacomat Engine 3.0.0 - tlačový engine pre školskú tlačiareň");
+            Console.WriteLine("Tlacomat Engine " + Config.Version + " - tlačový engine pre školskú tlačiareň");
             Console.WriteLine();
             Console.WriteLine("  TlacomatEngine.exe pair <adresa servera> <párovací kód> [názov]   spárovať (ako správca)");
             Console.WriteLine("  TlacomatEngine.exe status | printers | unpair | version");
@@ -259,7 +259,7 @@ namespace TlacomatEngine
 				catch (UnauthorizedAccessException) { Console.Error.WriteLine("Stav vidí len správca: spusti príkaz ako správca."); return 1; }
 			}
 			Config c = Config.Load();
-			Console.WriteLine("Tlacomat Engine 3.0.0");
+			Console.WriteLine("Tlacomat Engine " + Config.Version);
             Console.WriteLine("Dáta:        " + Config.DataDir);
             Console.WriteLine("Server:      " + (c.Server == "" ? "-" : c.Server));
             Console.WriteLine("Zariadenie:  " + (c.DeviceId > 0 ? "#" + c.DeviceId + " (" + c.Name + ")" : "nespárované"));
@@ -270,7 +270,7 @@ namespace TlacomatEngine
 
             try
             {
-                using (var sc = new ServiceController("TlacomatEngine"))
+                using (var sc = new ServiceController(Config.ServiceName))
                     Console.WriteLine("Služba:      " + sc.Status.ToString());
             }
             catch { Console.WriteLine("Služba:      nie je nainštalovaná"); }
