@@ -254,9 +254,9 @@ namespace TlacomatEngine
                 else if (task.Type == "scan") scanQ.Add(task);
                 else printQ.Add(task);
             }
-            foreach (int c2 in J.Ints(resp, "cancel"))
-                if (busy.ContainsKey(c2) && cancelled.TryAdd(c2, true))
-                    Log.Info("job " + c2 + ": zrušený zo servera");
+            foreach (int job in J.Ints(resp, "cancel"))
+                if (busy.ContainsKey(job) && cancelled.TryAdd(job, true))
+                    Log.Info("job " + job + ": zrušený zo servera");
         }
 
         void PostUpdate(string version, string state, string detail)
@@ -355,12 +355,9 @@ namespace TlacomatEngine
         {
             if (r.EndsBusy)
             {
-                string dummy;
-                busy.TryRemove(r.Job, out dummy);
-                bool c;
-                cancelled.TryRemove(r.Job, out c);
-                Tuple<string, DateTime> p;
-                lastProgress.TryRemove(r.Job, out p);
+                busy.TryRemove(r.Job, out _);
+                cancelled.TryRemove(r.Job, out _);
+                lastProgress.TryRemove(r.Job, out _);
             }
             if (r.CleanCache) DeleteJobDir(r.Job);
         }
@@ -475,7 +472,7 @@ namespace TlacomatEngine
                     catch (ApiException e)
                     {
                         Log.Warn("job " + t.Job + ": súbor sa nedá získať (" + e.Code + ")");
-                        Report("engine/jobs/" + t.Job + "/fail", Fail("internal", "S\u00fabor sa nepodarilo stiahnu\u0165."), t.Job, true, true);
+                        Report("engine/jobs/" + t.Job + "/fail", Fail("internal", "Súbor sa nepodarilo stiahnuť."), t.Job, true, true);
                     }
                     catch (Exception e)
                     {
@@ -556,7 +553,7 @@ namespace TlacomatEngine
             if (t.Append)
             {
                 Directory.CreateDirectory(sdir);
-                var saved = Directory.GetFiles(sdir, "p*.jpg").OrderBy(x => x, System.StringComparer.Ordinal).ToList();
+                var saved = Directory.GetFiles(sdir, "p*.jpg").OrderBy(x => x, StringComparer.Ordinal).ToList();
                 var marker = Path.Combine(dir, "src.sha256");
                 bool baseOk = File.Exists(marker) && File.ReadAllText(marker).Trim() == t.Sha;
                 // Opakovaný pokus o doplnenie pokračuje tam, kde sa minulý raz prerušil (odoslanie padlo
@@ -598,7 +595,7 @@ namespace TlacomatEngine
 
             Directory.CreateDirectory(sdir);
             if (cancelled.ContainsKey(t.Job)) throw new ScanException("cancelled", "Zrušené.");
-            Progress(t.Job, "scanning", "Skenujem\u2026");
+            Progress(t.Job, "scanning", "Skenujem…");
 
             int before = all.Count;
             var opts = t.Scan;
@@ -634,7 +631,7 @@ namespace TlacomatEngine
                 catch (ApiException e) when (e.Status >= 400 && e.Status < 500 && e.Status != 429 && !e.NeedsPairing)
                 {
                     Log.Warn("job " + t.Job + ": server sken odmietol (" + e.Status + " " + e.Code + ")");
-                    string dummy; busy.TryRemove(t.Job, out dummy); DeleteJobDir(t.Job);
+                    busy.TryRemove(t.Job, out _); DeleteJobDir(t.Job);
                     return;
                 }
                 catch (ApiException) when (tries < 4)
@@ -644,10 +641,9 @@ namespace TlacomatEngine
                     tries++;
                 }
             }
-            { string dummy; busy.TryRemove(t.Job, out dummy); }
-            Tuple<string, DateTime> p2;
-            lastProgress.TryRemove(t.Job, out p2);
-            Log.Info("job " + t.Job + ": sken odoslan\u00fd (" + all.Count + " str., " + pdf.Length / 1024 + " kB)");
+            busy.TryRemove(t.Job, out _);
+            lastProgress.TryRemove(t.Job, out _);
+            Log.Info("job " + t.Job + ": sken odoslaný (" + all.Count + " str., " + pdf.Length / 1024 + " kB)");
         }
 
         // ---------- vlákno tlače ----------------------------------------------------------
