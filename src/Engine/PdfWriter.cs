@@ -231,7 +231,7 @@ namespace TlacomatEngine
             return printed;
         }
 
-        private static void DrawPage(System.Drawing.Graphics g, RectangleF area, IPages pages, int idx, int dpi, bool color)
+        private static void DrawPage(Graphics g, RectangleF area, IPages pages, int idx, int dpi, bool color)
         {
             g.PageUnit = GraphicsUnit.Display;
             float aw = area.Width, ah = area.Height;

@@ -166,7 +166,7 @@ namespace TlacomatEngine
             // elevation.
             if (IsDevData)
             {
-                var me = System.Security.Principal.WindowsIdentity.GetCurrent().User;
+                var me = WindowsIdentity.GetCurrent().User;
                 if (me != null)
                 {
                     ds.AddAccessRule(new FileSystemAccessRule(me,
