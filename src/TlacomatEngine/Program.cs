@@ -367,18 +367,26 @@ namespace TlacomatEngine
 
             string work = Path.Combine(Path.GetTempPath(), "tlac-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             Directory.CreateDirectory(work);
-            string stored = Path.Combine(work, "src." + ext);
-            File.Copy(file, stored);
-
-            if (Docs.NeedsConversion(ext))
+            try
             {
-                var sw = Stopwatch.StartNew();
-                string pdfPath = Path.Combine(work, "doc.pdf");
-                Converters.ToPdf(stored, ext, pdfPath);
-                Console.WriteLine("Prevedené do PDF za " + sw.ElapsedMilliseconds + " ms");
-                return Tuple.Create(Docs.Open(pdfPath, "pdf"), work);
+                string stored = Path.Combine(work, "src." + ext);
+                File.Copy(file, stored);
+
+                if (Docs.NeedsConversion(ext))
+                {
+                    var sw = Stopwatch.StartNew();
+                    string pdfPath = Path.Combine(work, "doc.pdf");
+                    Converters.ToPdf(stored, ext, pdfPath);
+                    Console.WriteLine("Prevedené do PDF za " + sw.ElapsedMilliseconds + " ms");
+                    return Tuple.Create(Docs.Open(pdfPath, "pdf"), work);
+                }
+                return Tuple.Create(Docs.Open(stored, ext), work);
             }
-            return Tuple.Create(Docs.Open(stored, ext), work);
+            catch
+            {
+                Cleanup(work);
+                throw;
+            }
         }
 
         static void Cleanup(string work)
@@ -398,19 +406,25 @@ namespace TlacomatEngine
 
             var sw = Stopwatch.StartNew();
             var prepared = Prepare(args[1]);
-            using (IPages pages = prepared.Item1)
+            try
             {
-                Console.WriteLine("Strán: " + pages.Count);
-                for (int n = 0; n < Math.Min(pages.Count, 24); n++)
+                using (IPages pages = prepared.Item1)
                 {
-                    byte[] png = Docs.Thumbnail(pages, n, 200, 80 * 1024);
-                    File.WriteAllBytes(Path.Combine(thumbs, "page-" + (n + 1).ToString("000") + ".png"), png);
-                    SizeF s = pages.Size(n);
-                    Console.WriteLine("  strana " + (n + 1) + ": " + (s.Width * 0.254).ToString("0") + " x " +
-                        (s.Height * 0.254).ToString("0") + " mm, náhľad " + (png.Length / 1024) + " kB");
+                    Console.WriteLine("Strán: " + pages.Count);
+                    for (int n = 0; n < Math.Min(pages.Count, 24); n++)
+                    {
+                        byte[] png = Docs.Thumbnail(pages, n, 200, 80 * 1024);
+                        File.WriteAllBytes(Path.Combine(thumbs, "page-" + (n + 1).ToString("000") + ".png"), png);
+                        SizeF s = pages.Size(n);
+                        Console.WriteLine("  strana " + (n + 1) + ": " + (s.Width * 0.254).ToString("0") + " x " +
+                            (s.Height * 0.254).ToString("0") + " mm, náhľad " + (png.Length / 1024) + " kB");
+                    }
                 }
             }
-            Cleanup(prepared.Item2);
+            finally
+            {
+                Cleanup(prepared.Item2);
+            }
             Console.WriteLine("Hotovo za " + sw.ElapsedMilliseconds + " ms, náhľady v " + thumbs);
             return 0;
         }
@@ -428,34 +442,39 @@ namespace TlacomatEngine
             string doc = "Tlac-0-test" + Guid.NewGuid().ToString("N").Substring(0, 6);
             PrintSpec spec;
 
-            using (IPages pages = prepared.Item1)
+            try
             {
-                spec = new PrintSpec
+                using (IPages pages = prepared.Item1)
                 {
-                    Printer = args[2],
-                    Doc = doc,
-                    Color = !args.Contains("--gray"),
-                    Duplex = O("--duplex") ?? "none"
-                };
-                spec.Pages = O("--pages") != null
-                    ? Printing.ParsePages(O("--pages"), pages.Count)
-                    : Enumerable.Range(1, pages.Count).ToList();
-                if (spec.Pages == null)
-                {
-                    Console.Error.WriteLine("Neplatné strany (dokument má " + pages.Count + ").");
-                    Cleanup(prepared.Item2);
-                    return 2;
-                }
-                int copies;
-                spec.Copies = int.TryParse(O("--copies"), out copies) && copies > 0 ? copies : 1;
-                if (O("--to-file") != null)
-                    spec.ToFile = Path.GetFullPath(O("--to-file"));
+                    spec = new PrintSpec
+                    {
+                        Printer = args[2],
+                        Doc = doc,
+                        Color = !args.Contains("--gray"),
+                        Duplex = O("--duplex") ?? "none"
+                    };
+                    spec.Pages = O("--pages") != null
+                        ? Printing.ParsePages(O("--pages"), pages.Count)
+                        : Enumerable.Range(1, pages.Count).ToList();
+                    if (spec.Pages == null)
+                    {
+                        Console.Error.WriteLine("Neplatné strany (dokument má " + pages.Count + ").");
+                        return 2;
+                    }
+                    int copies;
+                    spec.Copies = int.TryParse(O("--copies"), out copies) && copies > 0 ? copies : 1;
+                    if (O("--to-file") != null)
+                        spec.ToFile = Path.GetFullPath(O("--to-file"));
 
-                var sw = Stopwatch.StartNew();
-                int queued = Printing.Print(pages, spec, null);
-                Console.WriteLine("Odoslané do fronty: " + queued + " str. za " + sw.ElapsedMilliseconds + " ms (" + doc + ")");
+                    var sw = Stopwatch.StartNew();
+                    int queued = Printing.Print(pages, spec, null);
+                    Console.WriteLine("Odoslané do fronty: " + queued + " str. za " + sw.ElapsedMilliseconds + " ms (" + doc + ")");
+                }
             }
-            Cleanup(prepared.Item2);
+            finally
+            {
+                Cleanup(prepared.Item2);
+            }
 
             // Do 2 minút počká, kým úloha opustí frontu Windows
             DateTime deadline = DateTime.UtcNow.AddMinutes(2);

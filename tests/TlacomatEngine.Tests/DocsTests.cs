@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using Xunit;
@@ -64,6 +65,13 @@ namespace TlacomatEngine.Tests
                 var e = Assert.Throws<DocException>(() => Docs.Open(path, "pdf").Dispose());
                 Assert.Equal(reason, e.Reason);
             }
+
+            // analyze po chybe nenechá v TEMP pracovný priečinok
+            var tmp = Directory.CreateDirectory(Path.Combine(dir, "tmp")).FullName;
+            var r = Cli.Run(new Dictionary<string, string> { ["TMPDIR"] = tmp }, "analyze", Path.Combine(dir, "damaged.pdf"), Path.Combine(dir, "out"));
+            Assert.Equal(1, r.Code);
+            Assert.Contains("Chyba (damaged)", r.Out);
+            Assert.Empty(Directory.GetFileSystemEntries(tmp));
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -76,9 +77,11 @@ namespace TlacomatEngine.Tests
             Assert.Equal(2, r.Code);
             Assert.Contains("Neplatné strany (dokument má 2).", r.Out);
 
-            r = Cli.Run("print-test", pdf, "nieje-" + Guid.NewGuid().ToString("N"), "--data", dir);
+            var tmp = Directory.CreateDirectory(Path.Combine(dir, "tmp")).FullName;
+            r = Cli.Run(new Dictionary<string, string> { ["TMPDIR"] = tmp }, "print-test", pdf, "nieje-" + Guid.NewGuid().ToString("N"), "--data", dir);
             Assert.Equal(1, r.Code);
             Assert.Contains("Tlačiareň nie je nainštalovaná.", r.Out);
+            Assert.Empty(Directory.GetFileSystemEntries(tmp));   // ani po chybe tlače nezostane pracovný priečinok
         }
 
         [Fact]
