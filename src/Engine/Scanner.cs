@@ -74,7 +74,7 @@ namespace TlacomatEngine
             {
                 foreach (dynamic info in dm.DeviceInfos)
                 {
-                    if ((int)info.Type != TypeScanner) continue;
+                    if ((int)info.Type != TypeScanner) { Release(info); continue; }
                     var s = new ScannerInfo { Id = (string)info.DeviceID, Name = Str(PropByName(info.Properties, "Name")) };
                     s.Flatbed = true;
 
